@@ -44,7 +44,7 @@ namespace BeyonSenseViewer
         bool isRecording;
         const int frameRate = 10;
 
-        static string IPAddress = "192.168.4.1";
+        static string IPAddress = Properties.Settings.Default.ipAddress;
         int port = 2000;
 
         bool isConnected;
@@ -54,6 +54,7 @@ namespace BeyonSenseViewer
         private DispatcherTimer connectTimer;
         private DispatcherTimer connectingTimer;
         private DispatcherTimer pingTimer;
+        private DispatcherTimer toastTimer;
 
         private DateTime lastPacketArrivedTime = DateTime.Now;
         private double timeout = 3.0; // in seconds
@@ -513,6 +514,7 @@ namespace BeyonSenseViewer
                                             }
                                         }
                                         onConnect(true);
+                                        if (isForceUpdateNeeded(cameraInfo.FWVersion)) showForceUpdateDialog(cameraInfo.FWVersion);
                                     }
                                     else
                                     {
@@ -596,6 +598,11 @@ namespace BeyonSenseViewer
 
         private void task_ota()
         {
+            updateFirmware(true);
+        }
+
+        private void updateFirmware(bool isAsking)
+        {
             if (api != null && isConnected)
             {
                 string resourcePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources", firmwareFileName);
@@ -605,7 +612,7 @@ namespace BeyonSenseViewer
                 {
                     if (!isUpdating)
                     {
-                        if (showMessage("Firmware update reboots BeyonSense, and the Wi-Fi connection will be lost. Do you want to update the firmware?", "Firmware Update", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
+                        if (!isAsking || showMessage("Firmware update reboots BeyonSense, and the Wi-Fi connection will be lost. Do you want to update the firmware?", "Firmware Update", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
                         {
                             isUpdating = true;
 
@@ -694,6 +701,7 @@ namespace BeyonSenseViewer
 
         private void task_force_update()
         {
+            updateFirmware(false);
         }
 
         CameraInfo cameraInfo;
@@ -901,7 +909,7 @@ namespace BeyonSenseViewer
                        frameData = frame.frameData;
                    }
 
-                   mat = new Mat(HEIGHT, WIDTH, MatType.CV_8UC1, frameData);
+                   mat = Mat.FromPixelData(HEIGHT, WIDTH, MatType.CV_8UC1, frameData);
           
 
                    if (isStarted)
@@ -1874,6 +1882,27 @@ namespace BeyonSenseViewer
 
         private void showToast(string resourceID)
         {
+            Dispatcher.Invoke(DispatcherPriority.Normal, new Action(
+               delegate ()
+               {
+                   toast_content.Text = Resources[resourceID] as string;
+                   toast.Visibility = Visibility.Visible;
+
+                   if (toastTimer == null)
+                   {
+                       toastTimer = new DispatcherTimer();
+                       toastTimer.Tick += new EventHandler(toastTimer_Tick);
+                       toastTimer.Interval = new TimeSpan(0, 0, 2);
+                   }
+                   toastTimer.Stop();
+                   toastTimer.Start();
+               }));
+        }
+
+        private void toastTimer_Tick(object sender, EventArgs e)
+        {
+            toastTimer.Stop();
+            toast.Visibility = Visibility.Hidden;
         }
 
         private void drawLogo(BeyonSenseAPICLR.Frame frame, bool[,] logo, int x, int y)
