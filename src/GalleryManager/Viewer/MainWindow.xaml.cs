@@ -235,7 +235,7 @@ namespace BeyonSenseViewer
 
         private void startRecording(bool flag)
         {
-            if (isStarted)
+            if (isStarted || isRecording)
             {
                 if (flag)
                 { // start recording
@@ -436,7 +436,7 @@ namespace BeyonSenseViewer
             return ret;
         }
 
-        private void runTask(Task task, Action action)
+        private void runTask(ref Task task, Action action)
         {
             switch (task.Status)
             {
@@ -535,9 +535,11 @@ namespace BeyonSenseViewer
                             updateLastPacketArrivedTime();
                             AppendLog(String.Format("Failed to connect. Try to reconnect in {0} seconds. [{1}] ", 3, (int)BSResult.Failed), TAG_FAILED);
                             onConnect(false);
+                            setUIConnecting(true);
                             break;
                         case (int)BSResult.Timedout:
                             AppendLog(String.Format("Failed to connect. Try to reconnect in {0} seconds. [{1}] ", 3, (int)BSResult.Timedout), TAG_FAILED);
+                            setUIConnecting(true);
                             break;
                     }
 
@@ -973,17 +975,17 @@ namespace BeyonSenseViewer
 
         private void btnStart_Click(object sender, RoutedEventArgs e)
         {
-            runTask(startTask, task_start);
+            runTask(ref startTask, task_start);
         }
 
         private void btn_mode_normal_Checked(object sender, RoutedEventArgs e)
         {
-            runTask(changeModeDefaultTask, task_change_mode_default);
+            runTask(ref changeModeDefaultTask, task_change_mode_default);
         }
 
         private void btn_mode_custom_Checked(object sender, RoutedEventArgs e)
         {
-            runTask(changeModeCustomTask, task_change_mode_custom);
+            runTask(ref changeModeCustomTask, task_change_mode_custom);
         }
 
         private void enableToggleButton(Button button, bool enable)
@@ -1144,7 +1146,7 @@ namespace BeyonSenseViewer
 
         private void Btn_ota_cancel_Click(object sender, RoutedEventArgs e)
         {
-            runTask(OTACancelTask, task_ota_cancel);
+            runTask(ref OTACancelTask, task_ota_cancel);
         }
 
         private void MetroWindow_Closing(object sender, CancelEventArgs e)
@@ -1171,6 +1173,7 @@ namespace BeyonSenseViewer
                     e.Cancel = false;
                 }
             }
+            if (!e.Cancel && isRecording) startRecording(false);
         }
 
         private void closeWindow(object sender, RoutedEventArgs e)
@@ -1196,12 +1199,12 @@ namespace BeyonSenseViewer
 
         private void Btn_factory_reset_Click(object sender, RoutedEventArgs e)
         {
-            runTask(factoryTask, task_factory);
+            runTask(ref factoryTask, task_factory);
         }
 
         private void Btn_start_ota_Click(object sender, RoutedEventArgs e)
         {
-            runTask(OTATask, task_ota);
+            runTask(ref OTATask, task_ota);
         }
 
         private bool isRequestCal()
@@ -1812,12 +1815,12 @@ namespace BeyonSenseViewer
 
         private void ts_simple_calibration_Toggled(object sender, RoutedEventArgs e)
         {
-            runTask(simpleDynamicTask, task_simple_dynamic);
+            runTask(ref simpleDynamicTask, task_simple_dynamic);
         }
 
         private void ts_advanced_calibration_Toggled(object sender, RoutedEventArgs e)
         {
-            runTask(advancedDynamicTask, task_advanced_dynamic);
+            runTask(ref advancedDynamicTask, task_advanced_dynamic);
         }
 
         private void showForceUpdateDialog(string fwver)
@@ -1829,7 +1832,7 @@ namespace BeyonSenseViewer
                    bool? result = dialog.ShowDialog();
                    if (result.Value)
                    {
-                       runTask(ForceUpdateTask, task_force_update);
+                       runTask(ref ForceUpdateTask, task_force_update);
                    }
                }));
         }
@@ -1927,7 +1930,7 @@ namespace BeyonSenseViewer
 
         private void dispatcherTimer_Tick(object sender, EventArgs e)
         {
-            if(!isTryingConnecting) runTask(connectTask, task_connect);
+            if(!isTryingConnecting) runTask(ref connectTask, task_connect);
         }
 
         private void connectingTimer_Tick(object sender, EventArgs e)
