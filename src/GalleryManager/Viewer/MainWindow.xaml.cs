@@ -259,7 +259,7 @@ namespace BeyonSenseViewer
                     {
                         videoWriter.Open(videoFilePath, size.Width, size.Height, frameRate, VideoCodec.MPEG4, 1000000);
                     }
-                    catch (Exception e1)
+                    catch (Exception)
                     {
                         AppendLog("Failed to start video recording.", TAG_FAILED);
                         return;
@@ -431,7 +431,7 @@ namespace BeyonSenseViewer
 
         private bool isNewProcess()
         {
-            bool ret = true;
+            bool ret;
             mutex = new Mutex(true, "BeyonSenseViewer", out ret);
             return ret;
         }
@@ -861,7 +861,6 @@ namespace BeyonSenseViewer
 
                    updateLastPacketArrivedTime();
                    int width = frame.width;
-                   int height = frame.height;
                    int frameNo = (int)frame.frameNo;
                    bool saveFlag = false;
 
@@ -888,14 +887,14 @@ namespace BeyonSenseViewer
                        for (int i = 0; i < curr_values.Length; i++)
                        {
                            int index = width * (i / width + 1) - (i % width + 1);
-                           curr_values[i] = (int)values[index];
+                           curr_values[i] = values[index];
                        }
                    }
                    else
                    {
                        for (int i = 0; i < curr_values.Length; i++)
                        {
-                           curr_values[i] = (int)values[i];
+                           curr_values[i] = values[i];
                        }
                    }
 
@@ -1720,7 +1719,7 @@ namespace BeyonSenseViewer
                         AppendLog("ping reply is null");
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     closeConnection();
                 }
@@ -1875,7 +1874,7 @@ namespace BeyonSenseViewer
                 {
                     ret = Double.Parse(textBox.Text);
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     // pass
                 }
