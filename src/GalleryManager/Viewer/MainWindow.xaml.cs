@@ -266,7 +266,7 @@ namespace BeyonSenseViewer
                     }
 
                     videoTimer = new DispatcherTimer();
-                    videoTimer.Tick += new EventHandler(timer_tick);
+                    videoTimer.Tick += new EventHandler(videoTimer_Tick);
                     videoTimer.Interval = TimeSpan.FromMilliseconds(100);
                     videoTimer.Start();
 
@@ -301,7 +301,7 @@ namespace BeyonSenseViewer
             }
         }
 
-        private void timer_tick(object sender, EventArgs e)
+        private void videoTimer_Tick(object sender, EventArgs e)
         {
             try
             {
@@ -373,7 +373,7 @@ namespace BeyonSenseViewer
                 tb_program_version.Text = Properties.Settings.Default.programVersion;
 
                 connectTimer = new DispatcherTimer();
-                connectTimer.Tick += new EventHandler(dispatcherTimer_Tick);
+                connectTimer.Tick += new EventHandler(connectTimer_Tick);
                 connectTimer.Interval = new TimeSpan(0, 0, 1);
 
                 connectingTimer = new DispatcherTimer();
@@ -1100,15 +1100,15 @@ namespace BeyonSenseViewer
 
         private void task_request_calibration()
         {
-            CalibrationInfo caliInfo = api.GetCalibrationInfo(BSMode.BSModeDefault);
-            int[] normal_bright = caliInfo.maxData;
-            int[] normal_dark = caliInfo.minData;
-            int[] normal_defective = caliInfo.defectData;
+            CalibrationInfo defaultCaliInfo = api.GetCalibrationInfo(BSMode.BSModeDefault);
+            int[] normal_bright = defaultCaliInfo.maxData;
+            int[] normal_dark = defaultCaliInfo.minData;
+            int[] normal_defective = defaultCaliInfo.defectData;
 
-            CalibrationInfo caliInfo2 = api.GetCalibrationInfo(BSMode.BSModeCustom);
-            int[] custom_bright = caliInfo2.maxData;
-            int[] custom_dark = caliInfo2.minData;
-            int[] custom_defective = caliInfo2.defectData;
+            CalibrationInfo customCaliInfo = api.GetCalibrationInfo(BSMode.BSModeCustom);
+            int[] custom_bright = customCaliInfo.maxData;
+            int[] custom_dark = customCaliInfo.minData;
+            int[] custom_defective = customCaliInfo.defectData;
 
             string log = "";
             if (normal_bright.Length == 0)
@@ -1927,7 +1927,7 @@ namespace BeyonSenseViewer
             }
         }
 
-        private void dispatcherTimer_Tick(object sender, EventArgs e)
+        private void connectTimer_Tick(object sender, EventArgs e)
         {
             if(!isTryingConnecting) runTask(ref connectTask, task_connect);
         }
